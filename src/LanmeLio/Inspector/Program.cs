@@ -497,4 +497,16 @@ namespace LanmeLio.Inspector {
             return s.Length == 0 ? null : s;
         }
     }
+
+    internal static class Program {
+        [System.STAThread]
+        private static void Main(string[] args) {
+            System.Windows.Forms.Application.EnableVisualStyles();
+            System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
+            // An exception on the UI thread is logged and the window stays open.
+            System.Windows.Forms.Application.ThreadException += (s, e) => LanmeLio.Kit.KitProgram.LogError(e.Exception);
+            bool demo = System.Array.IndexOf(args, "--demo") >= 0;
+            System.Windows.Forms.Application.Run(new MainWindow(demo, args));
+        }
+    }
 }
