@@ -86,19 +86,19 @@ namespace LanmeLio.Inspector.Tests
         }
 
         [Theory]
-        [InlineData(92, 100, 0, CheckStatus.Pass)]
-        [InlineData(80, 100, 12, CheckStatus.Pass)]
-        [InlineData(75, 100, 18, CheckStatus.Warn)]
-        [InlineData(60, 100, 35, CheckStatus.Fail)]
-        [InlineData(75, 900, 21, CheckStatus.Warn)]
-        public void BatteryDeductionSteps(double health, int cycles, int deduction, CheckStatus status)
+        [InlineData(92, 100, 0, "Pass")]
+        [InlineData(80, 100, 12, "Pass")]
+        [InlineData(75, 100, 18, "Warn")]
+        [InlineData(60, 100, 35, "Fail")]
+        [InlineData(75, 900, 21, "Warn")]
+        public void BatteryDeductionSteps(double health, int cycles, int deduction, string status)
         {
             var x = Laptop();
             x.Battery.HealthPct = health;
             x.Battery.Cycles = cycles;
             var c = Find(Evaluator.Run(x), "battery");
             Assert.Equal(deduction, c.Deduction);
-            Assert.Equal(status, c.Status);
+            Assert.Equal(status, c.Status.ToString());
             // Below 90% the battery gets a part suggestion with its design capacity.
             Assert.Equal(health < 90 ? "battery" : null, c.PartKind);
             if (health < 90) Assert.Equal("57", c.PartParams["wh"]);
