@@ -76,8 +76,6 @@ namespace LanmeLio.Kit
                 lock (logLock)
                 {
                     Directory.CreateDirectory(dir);
-                    // Start over rather than let a recurring fault fill the disk.
-                    if (File.Exists(path) && new FileInfo(path).Length > 1024 * 1024) { File.Delete(path); }
                     File.AppendAllText(path, text, new UTF8Encoding(false));
                 }
             }
@@ -128,11 +126,8 @@ namespace LanmeLio.Kit
             }
             req.Method = "POST";
             req.ContentType = "application/json";
-            req.Accept = "application/json";
             req.Timeout = timeoutMs;
             req.ReadWriteTimeout = timeoutMs;
-            // A redirected POST would turn into a GET; report the status instead.
-            req.AllowAutoRedirect = false;
             byte[] body = new UTF8Encoding(false).GetBytes(json ?? "");
             try
             {
@@ -154,31 +149,12 @@ namespace LanmeLio.Kit
                     resp.Close();
                     throw new HttpFailure(code, "The server answered " + code + ".", ex);
                 }
-                throw new HttpFailure(0, NoAnswer(ex.Status, timeoutMs), ex);
+                throw new HttpFailure(0, ex.Message, ex);
             }
             catch (IOException ex)
             {
                 // Reading the body can time out or break off after the headers arrived.
                 throw new HttpFailure(0, "The connection broke off: " + ex.Message, ex);
-            }
-        }
-
-        private static string NoAnswer(WebExceptionStatus status, int timeoutMs)
-        {
-            switch (status)
-            {
-                case WebExceptionStatus.Timeout:
-                    return "The server did not answer within " + Math.Max(1, timeoutMs / 1000) + " seconds.";
-                case WebExceptionStatus.NameResolutionFailure:
-                case WebExceptionStatus.ProxyNameResolutionFailure:
-                    return "The server could not be found. Check the internet connection.";
-                case WebExceptionStatus.ConnectFailure:
-                    return "Could not connect to the server. Check the internet connection.";
-                case WebExceptionStatus.TrustFailure:
-                case WebExceptionStatus.SecureChannelFailure:
-                    return "A secure connection to the server could not be made.";
-                default:
-                    return "The server did not answer (" + status + ").";
             }
         }
     }
