@@ -1,5 +1,7 @@
+using System;
 using System.Drawing;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using LanmeLio.Kit;
 using Xunit;
@@ -103,15 +105,57 @@ namespace LanmeLio.Inspector.Tests
             Assert.NotSame(Field(card, "pressed"), r.PressedKeys);
         });
 
+        /// <summary>The main window over this inspection, with its handle, as the program shows it.</summary>
+        static MainWindow Window(Inspection x)
+        {
+            var w = new MainWindow(false, null);
+            typeof(MainWindow).GetField("data", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(w, x);
+            _ = w.Handle;
+            return w;
+        }
+
         static TestResult StartTest(string id, Inspection x)
         {
-            using (var w = new MainWindow(false, null))
+            using (var w = Window(x))
             {
-                typeof(MainWindow).GetField("data", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(w, x);
                 Call(w, typeof(MainWindow), "StartTest", id);
                 return x.Test(id);
             }
         }
+
+        [Fact]
+        public void KeyboardTestCapturesTheMainWindow() => Sta(() =>
+        {
+            using (var w = Window(Bare(true)))
+            {
+                Call(w, typeof(MainWindow), "StartTest", "keyboard");
+                Assert.Equal(w.Handle, (IntPtr)Field(Field(w, "keyboard"), "window"));
+            }
+        });
+
+        [Fact]
+        public void UsbTestCountsAConnectedDevice() => Sta(() =>
+        {
+            var x = Bare(true);
+            using (var w = Window(x))
+            {
+                Call(w, typeof(MainWindow), "StartTest", "usb");
+                var card = (UsbCard)Field(w, "usb");
+                Assert.Equal("Waiting for the first USB device…", card.StatusText);
+                var filter = new DevBroadcastInterface { Size = Marshal.SizeOf(typeof(DevBroadcastInterface)), DeviceType = NativeMethods.DBT_DEVTYP_DEVICEINTERFACE, ClassGuid = NativeMethods.UsbDeviceInterface };
+                IntPtr p = Marshal.AllocHGlobal(filter.Size);
+                try
+                {
+                    Marshal.StructureToPtr(filter, p, false);
+                    Call(w, typeof(MainWindow), "WndProc", Message.Create(w.Handle, 0x219, (IntPtr)NativeMethods.DBT_DEVICEARRIVAL, p));
+                }
+                finally { Marshal.FreeHGlobal(p); }
+                var pass = card.Controls.OfType<FlatButton>().Single(b => b.Text == "All ports worked");
+                Assert.True(pass.Enabled);
+                Click(pass);
+            }
+            Assert.Equal((CheckStatus.Pass, "1 connection"), (x.Test("usb").Status, x.Test("usb").Value));
+        });
 
         [Fact]
         public void SpeakersWithoutOutputFailALaptop() => Sta(() =>

@@ -608,10 +608,11 @@ namespace LanmeLio.Inspector
         private void RunCardTest(TestCard card)
         {
             active = card;
+            // The card joins the board before it begins: OnBegin needs the window and its handle.
+            Render(false);
             card.Begin(data);
             // The card may refuse to start.
             if (!card.IsRunning) { return; }
-            Render(false);
             ScrollIntoView(card);
         }
 

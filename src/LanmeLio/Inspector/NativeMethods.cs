@@ -33,6 +33,14 @@ namespace LanmeLio.Inspector
         [DllImport("user32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         public static extern IntPtr RegisterDeviceNotification(IntPtr recipient, ref DevBroadcastInterface filter, int flags);
 
+        /// <summary>The notification handle; IntPtr.Zero (registration failed) where user32 does not exist.</summary>
+        public static IntPtr SafeRegisterDeviceNotification(IntPtr recipient, ref DevBroadcastInterface filter, int flags)
+        {
+            try { return RegisterDeviceNotification(recipient, ref filter, flags); }
+            catch (DllNotFoundException) { return IntPtr.Zero; }
+            catch (EntryPointNotFoundException) { return IntPtr.Zero; }
+        }
+
         [DllImport("user32.dll")]
         [return: MarshalAs(UnmanagedType.Bool)]
         public static extern bool UnregisterDeviceNotification(IntPtr handle);

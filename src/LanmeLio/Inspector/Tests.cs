@@ -441,8 +441,7 @@ namespace LanmeLio.Inspector
                 filter.Size = Marshal.SizeOf(typeof(DevBroadcastInterface));
                 filter.DeviceType = NativeMethods.DBT_DEVTYP_DEVICEINTERFACE;
                 filter.ClassGuid = NativeMethods.UsbDeviceInterface;
-                try { notify = NativeMethods.RegisterDeviceNotification(f.Handle, ref filter, NativeMethods.DEVICE_NOTIFY_WINDOW_HANDLE); }
-                catch (EntryPointNotFoundException) { notify = IntPtr.Zero; }
+                notify = NativeMethods.SafeRegisterDeviceNotification(f.Handle, ref filter, NativeMethods.DEVICE_NOTIFY_WINDOW_HANDLE);
             }
             UpdateButtons();
         }
