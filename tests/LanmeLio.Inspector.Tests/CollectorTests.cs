@@ -37,6 +37,16 @@ namespace LanmeLio.Inspector.Tests
         }
 
         [Fact]
+        public void AUpsMakesNoLaptopAndCostsNothing()
+        {
+            var x = Collect("[root\\cimv2 Win32_ComputerSystem]\nManufacturer = Dell Inc.\nModel = OptiPlex 7070\nPCSystemType = 1\n"
+                + "[root\\cimv2 Win32_Battery]\nName = Back-UPS ES 700G FW:871.O4 .I USB FW:O4\nEstimatedChargeRemaining = 100\nBatteryStatus = 2\n");
+            Assert.False(x.IsLaptop);
+            var c = Evaluator.Run(x).Auto.Single(a => a.Id == "battery");
+            Assert.Equal((CheckStatus.Skip, "No laptop battery. Windows reports a UPS (backup power unit).", 0), (c.Status, c.Detail, c.Deduction));
+        }
+
+        [Fact]
         public void CleanNameDropsTrademarksAndSpacing()
         {
             Assert.Equal("Intel Wi-Fi 6 AX201 (160MHz)", Collector.CleanName("Intel(R) Wi-Fi 6 AX201 ( 160MHz )"));

@@ -67,10 +67,10 @@ namespace LanmeLio.Kit
             m.OsCaption = Useful(Wmi.Str(os, "Caption"));
             m.OsBuild = (int)Math.Max(0, Math.Min(int.MaxValue, Wmi.Long(os, "BuildNumber") ?? 0));
 
-            m.HasBattery = Wmi.Query("SELECT Name FROM Win32_Battery").Count > 0;
             long type = Wmi.Long(cs, "PCSystemType") ?? 0;
-            // 2 = mobile, 8 = slate; a battery settles it for chassis that report something else.
-            m.IsLaptop = type == 2 || type == 8 || m.HasBattery;
+            // 2 = mobile, 8 = slate. HasBattery is left to the battery scan, which tells a UPS from
+            // a laptop battery; a battery it finds settles it for chassis that report something else.
+            m.IsLaptop = type == 2 || type == 8;
             m.IsVirtualMachine = VmPattern.IsMatch((rawMaker ?? "") + " | " + (Wmi.Str(cs, "Model") ?? "") + " | " + (Wmi.Str(csp, "Name") ?? ""));
             return m;
         }
