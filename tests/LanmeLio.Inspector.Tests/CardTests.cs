@@ -30,9 +30,8 @@ namespace LanmeLio.Inspector.Tests
         {
             var r = Run(new TouchpadCard(new Theme()), Bare(true), card =>
             {
-                var body = card.BodyRect;
-                // The pad is 680 wide on a 1000-wide card and 250 high; its corners are 64 square.
-                int l = body.Left + 10, rt = body.Left + 670, t = body.Top + 10, b = body.Top + 240;
+                var pad = (Rectangle)Call(card, typeof(TouchpadCard), "PadRect", card.BodyRect);
+                int l = pad.Left + 1, rt = pad.Right - 2, t = pad.Top + 1, b = pad.Bottom - 2;
                 foreach (var p in new[] { new Point(l, t), new Point(rt, t), new Point(l, b), new Point(rt, b) })
                     Mouse(card, "OnMouseMove", MouseButtons.None, p);
                 Mouse(card, "OnMouseDown", MouseButtons.Left, new Point(l + 200, t + 100));
@@ -105,15 +104,6 @@ namespace LanmeLio.Inspector.Tests
             Assert.NotSame(Field(card, "pressed"), r.PressedKeys);
         });
 
-        /// <summary>The main window over this inspection, with its handle, as the program shows it.</summary>
-        static MainWindow Window(Inspection x)
-        {
-            var w = new MainWindow(false, null);
-            typeof(MainWindow).GetField("data", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(w, x);
-            _ = w.Handle;
-            return w;
-        }
-
         static TestResult StartTest(string id, Inspection x)
         {
             using (var w = Window(x))
@@ -155,6 +145,40 @@ namespace LanmeLio.Inspector.Tests
                 Click(pass);
             }
             Assert.Equal((CheckStatus.Pass, "1 connection"), (x.Test("usb").Status, x.Test("usb").Value));
+        });
+
+        [Fact]
+        public void ScreenProblemFailsTheScreenTest() => Sta(() =>
+        {
+            var x = Bare(true);
+            using (var w = Window(x))
+            using (var clicks = new Timer { Interval = 30 })
+            {
+                // Each tick clicks the full-screen form on to its next color.
+                clicks.Tick += delegate
+                {
+                    foreach (var f in Application.OpenForms.OfType<ScreenTestForm>().ToList())
+                        Call(f, typeof(ScreenTestForm), "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0));
+                };
+                clicks.Start();
+                using (Answer("I saw a problem")) Call(w, typeof(MainWindow), "StartTest", "screen");
+                Assert.Equal(CheckStatus.Fail, x.Test("screen").Status);
+                var c = ((Evaluation)Field(w, "eval")).Tests.Single(t => t.Id == "test-screen");
+                Assert.Equal(TestDef.All.Single(d => d.Id == "screen").Deduction, c.Deduction);
+            }
+        });
+
+        [Fact]
+        public void DemoPreviewShowsTheKeyboardTestUnderWay() => Sta(() =>
+        {
+            using (var w = new MainWindow(true, new[] { "--demo", "--demo-test", "keyboard" }))
+            {
+                Call(w, typeof(MainWindow), "Start");
+                var card = (KeyboardCard)Field(w, "keyboard");
+                Assert.NotNull(card.Parent);
+                Assert.Equal(("Keyboard test", true, false), (card.Title, card.Showing, card.IsRunning));
+                Assert.InRange(((System.Collections.Generic.HashSet<int>)Field(card, "pressed")).Count, 1, KeyboardLayout.Keys.Count - 1);
+            }
         });
 
         [Fact]

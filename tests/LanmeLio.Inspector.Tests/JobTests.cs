@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Text.RegularExpressions;
 using System.Threading;
 using LanmeLio.Kit;
 using Xunit;
@@ -60,43 +59,65 @@ namespace LanmeLio.Inspector.Tests
         }
 
         [Fact]
-        public void SharedReportUploadsWithoutNamesAndComesBackAsALink()
+        public void SharedReportUploadsWithoutSerialsAndShowsItsLink() => Sta(() =>
         {
-            var x = Collector.Collect();
-            var ev = Evaluator.Run(x);
-            string json = ReportWriter.Json(x, ev, false);
-            var root = (IDictionary<string, object>)Json.Parse(json);
-            Assert.Equal(ev.Score, root["score"]);
-            Assert.Equal(ev.All.Count(), ((object[])root["checks"]).Length);
-            foreach (var name in new[] { Environment.MachineName, Environment.UserName })
-                Assert.DoesNotMatch(@"(?i)(?<![A-Za-z0-9])" + Regex.Escape(name) + "(?![A-Za-z0-9])", json);
-
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            string folder = Path.Combine(Path.GetTempPath(), "lanmelio-share-" + port);
-            new Thread(() => ShareServer.Program.Serve(port, folder)) { IsBackground = true }.Start();
+            new Thread(() => ShareServer.Program.Main(new[] { port.ToString() })) { IsBackground = true }.Start();
+            for (int i = 0; ; i++)
+            {
+                try { new TcpClient("127.0.0.1", port).Close(); break; }
+                catch (SocketException) when (i < 50) { Thread.Sleep(100); }   // the server is still starting
+            }
+            const string serial = "QX7-BATTERY-SERIAL-90210";
+            string rows = File.ReadAllText(Environment.GetEnvironmentVariable("LANMELIO_WMI_ROWS")).Replace("SerialNumber = \"1234\"", "SerialNumber = " + serial);
+            Assert.Contains(serial, rows);
 
             string old = Environment.GetEnvironmentVariable("LANMELIO_SITE");
             try
             {
                 Environment.SetEnvironmentVariable("LANMELIO_SITE", "http://127.0.0.1:" + port);
-                string answer = null;
-                for (int i = 0; answer == null; i++)
+                using (var w = Window())
                 {
-                    try { answer = Http.PostJson(AppInfo.SiteBase + "/api/v1/reports", json, 5000); }
-                    catch (HttpFailure) when (i < 50) { Thread.Sleep(100); }   // the server is still starting
+                    WithRows(rows, () => { Check(w); return w; });
+                    // Where no browser opens, Links.Open shows the link in a message box.
+                    using (Answer("OK"))
+                    {
+                        using (Answer("Upload and copy link")) Call(w, typeof(MainWindow), "ShareReport");
+                        Pump(() => Field(w, "sharedUrl") != null);
+                    }
+                    string url = (string)Field(w, "sharedUrl");
+                    Assert.StartsWith("http://127.0.0.1:" + port + "/r/", url);
+                    Assert.Contains(url, (string)Field(Field(w, "notice"), "text"));
+
+                    string uploaded = new WebClient().DownloadString(url);
+                    Assert.DoesNotContain(serial, uploaded);
+                    var root = Json.Parse(uploaded);
+                    var ev = (Evaluation)Field(w, "eval");
+                    Assert.Equal(ev.Score, ((IDictionary<string, object>)root)["score"]);
+                    Assert.Equal(ev.All.Select(c => c.Id), ((object[])((IDictionary<string, object>)root)["checks"]).Select(c => Json.Str(c, "id")));
                 }
-                string url = Json.Str(Json.Parse(answer), "url");
-                Assert.StartsWith("http://127.0.0.1:" + port + "/r/", url);
-                Assert.Equal(url, Call(null, typeof(MainWindow), "SafeLink", url));
             }
-            finally
+            finally { Environment.SetEnvironmentVariable("LANMELIO_SITE", old); }
+        });
+
+        [Fact]
+        public void CheckAgainKeepsHandsOnResults() => Sta(() =>
+        {
+            using (var w = Window())
             {
-                Environment.SetEnvironmentVariable("LANMELIO_SITE", old);
-                try { Directory.Delete(folder, true); } catch (IOException) { }
+                Check(w);
+                Call(w, typeof(MainWindow), "StartTest", "fan");
+                using (Answer("Grinding or rattling")) ClickButton((FanCard)Field(w, "fan"), "Stop and answer");
+                int score = ((Evaluation)Field(w, "eval")).Score;
+                Check(w);
+                Assert.Equal(CheckStatus.Fail, ((Inspection)Field(w, "data")).Test("fan").Status);
+                var ev = (Evaluation)Field(w, "eval");
+                Assert.Contains(ev.Attention, c => c.Id == "test-fan" && c.Deduction > 0);
+                Assert.Equal(score, ev.Score);
             }
-        }
+        });
     }
 }

@@ -28,8 +28,8 @@ namespace LanmeLio.Inspector.Tests
             if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
         }
 
-        /// <summary>Collector.Collect() over these WMI rows (the stand-in's format).</summary>
-        public static Inspection Collect(string rows)
+        /// <summary>Runs the action with the WMI stand-in answering from these rows.</summary>
+        public static T WithRows<T>(string rows, Func<T> action)
         {
             string path = Path.GetTempFileName();
             string old = Environment.GetEnvironmentVariable("LANMELIO_WMI_ROWS");
@@ -37,12 +37,42 @@ namespace LanmeLio.Inspector.Tests
             {
                 File.WriteAllText(path, rows);
                 Environment.SetEnvironmentVariable("LANMELIO_WMI_ROWS", path);
-                return Collector.Collect();
+                return action();
             }
             finally
             {
                 Environment.SetEnvironmentVariable("LANMELIO_WMI_ROWS", old);
                 File.Delete(path);
+            }
+        }
+
+        /// <summary>Collector.Collect() over these WMI rows (the stand-in's format).</summary>
+        public static Inspection Collect(string rows) => WithRows(rows, Collector.Collect);
+
+        /// <summary>The main window with its handle, as the program shows it, over this inspection if given.</summary>
+        public static MainWindow Window(Inspection x = null)
+        {
+            var w = new MainWindow(false, null);
+            if (x != null) typeof(MainWindow).GetField("data", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(w, x);
+            _ = w.Handle;
+            return w;
+        }
+
+        /// <summary>The window's check (Start, as F5 runs it), until its new inspection has arrived.</summary>
+        public static void Check(MainWindow w)
+        {
+            object before = Field(w, "data");
+            Call(w, typeof(MainWindow), "Start");
+            Pump(() => Field(w, "data") != before);
+        }
+
+        /// <summary>Handles the UI thread's messages until the condition holds.</summary>
+        public static void Pump(Func<bool> done)
+        {
+            for (DateTime end = DateTime.Now.AddSeconds(30); !done(); Thread.Sleep(10))
+            {
+                if (DateTime.Now > end) throw new TimeoutException("The window did not get there.");
+                Application.DoEvents();
             }
         }
 
@@ -53,8 +83,8 @@ namespace LanmeLio.Inspector.Tests
             Click(owner.Controls.OfType<FlatButton>().Single(b => b.Text == text));
 
         /// <summary>
-        /// Answers the next AskDialog: a UI timer, started before the modal call on the same
-        /// thread, clicks the choice once the dialog is open. Dispose it after the modal call.
+        /// Answers the next AskDialog (or message box): a UI timer, started before the modal call on
+        /// the same thread, clicks the choice once the dialog is open. Dispose it after the modal call.
         /// </summary>
         public static System.Windows.Forms.Timer Answer(string choice)
         {
@@ -63,7 +93,7 @@ namespace LanmeLio.Inspector.Tests
             {
                 foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
                 {
-                    var b = f.GetType().Name == "AskForm" ? f.Controls.OfType<FlatButton>().FirstOrDefault(x => x.Text == choice) : null;
+                    var b = f.Controls.Cast<Control>().FirstOrDefault(x => (x is FlatButton || x is Button) && x.Text == choice);
                     if (b == null) continue;
                     timer.Stop();
                     Click(b);
