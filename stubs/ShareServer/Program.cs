@@ -16,24 +16,15 @@ namespace ShareServer
         {
             if (args.Length < 1 || !int.TryParse(args[0], out int port))
             {
-                Console.Error.WriteLine("usage: ShareServer.exe PORT [FOLDER]");
+                Console.Error.WriteLine("usage: ShareServer.exe PORT");
                 return 2;
             }
-            string folder = args.Length > 1 ? args[1] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "reports");
-            try
-            {
-                Directory.CreateDirectory(folder);
-            }
-            catch (UnauthorizedAccessException) when (args.Length < 2)
-            {
-                folder = Path.Combine(Path.GetTempPath(), "reports");
-            }
-            Serve(port, folder);
+            Serve(port, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "reports"));
             return 0;
         }
 
-        /// <summary>Answers requests until the process ends; a test can run it on a thread.</summary>
-        public static void Serve(int port, string folder)
+        /// <summary>Answers requests until the process ends.</summary>
+        private static void Serve(int port, string folder)
         {
             Directory.CreateDirectory(folder);
             var listener = new HttpListener();

@@ -20,8 +20,8 @@ namespace System.Management
         private static readonly string[] StandardNs =
             { @"root\cimv2", @"root\wmi", @"root\StandardCimv2", @"root\Microsoft\Windows\Storage" };
 
-        // A token is a 'string', a "string", a name or number, or an operator.
-        private static readonly Regex Token = new Regex(@"\G\s*('(?:[^'\\]|\\.)*'|""(?:[^""\\]|\\.)*""|-?\w+|<>|!=|[=,*])\s*");
+        // A token is a 'string', a name or number, or an operator.
+        private static readonly Regex Token = new Regex(@"\G\s*('[^']*'|-?\w+|[=,])\s*");
 
         private readonly List<string> tokens = new List<string>();
         private int pos;
@@ -34,18 +34,17 @@ namespace System.Management
             if (at < query.Length) throw Bad();
         }
 
-        internal static List<ManagementBaseObject> Run(string scope, string query)
+        internal static List<ManagementBaseObject> Run(string ns, string query)
         {
-            string ns = Namespace(scope);
             var all = Load();
             if (!StandardNs.Concat(all.Select(i => i.Ns)).Any(n => Same(n, ns)))
                 throw new ManagementException("Invalid namespace");
 
-            // SELECT * | a, b FROM Class [WHERE condition]
-            var q = new Wql(query ?? "");
+            // SELECT a, b FROM Class [WHERE condition]
+            var q = new Wql(query);
             q.Expect("SELECT");
-            var columns = q.Accept("*") ? null : new List<string> { q.Name() };
-            while (columns != null && q.Accept(",")) columns.Add(q.Name());
+            var columns = new List<string> { q.Name() };
+            while (q.Accept(",")) columns.Add(q.Name());
             q.Expect("FROM");
             string cls = q.Name();
             var where = q.Accept("WHERE") ? q.Or() : i => true;
@@ -53,18 +52,8 @@ namespace System.Management
 
             // A selected property the instance lacks comes back with a null value.
             return all.Where(i => Same(i.Ns, ns) && Same(i.Class, cls) && where(i))
-                .Select(i => (ManagementBaseObject)new ManagementObject(columns == null ? i.Props
-                    : columns.Select(c => Find(i, c) ?? new PropertyData(c, null)).ToList()))
+                .Select(i => new ManagementBaseObject(columns.Select(c => Find(i, c) ?? new PropertyData(c, null)).ToList()))
                 .ToList();
-        }
-
-        // "\\.\root\cimv2", "//./root/cimv2" and "root\cimv2" are the same; none means root\cimv2.
-        private static string Namespace(string scope)
-        {
-            var s = (scope ?? "").Trim().Replace('/', '\\');
-            if (s.StartsWith(@"\\"))
-                s = s.IndexOf('\\', 2) < 0 ? "" : s.Substring(s.IndexOf('\\', 2) + 1);
-            return s.Length == 0 ? @"root\cimv2" : s;
         }
 
         private static bool Same(string a, string b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
@@ -87,7 +76,7 @@ namespace System.Management
                 var head = line.StartsWith("[") && line.EndsWith("]")
                     ? line.Trim('[', ']').Split((char[])null, StringSplitOptions.RemoveEmptyEntries) : null;
                 if (head?.Length == 2)
-                    list.Add(new Instance { Ns = Namespace(head[0]), Class = head[1] });
+                    list.Add(new Instance { Ns = head[0], Class = head[1] });
                 else if (head == null && eq > 0 && list.Count > 0)
                     list[list.Count - 1].Props.Add(new PropertyData(line.Substring(0, eq).Trim(), Parse(line.Substring(eq + 1).Trim())));
                 else
@@ -130,30 +119,27 @@ namespace System.Management
             return i => all.All(f => f(i));
         }
 
-        // Name IS [NOT] NULL | Name = literal | Name <> literal
+        // Name IS NOT NULL | Name = literal
         private Func<Instance, bool> Term()
         {
             string prop = Name();
             if (Accept("IS"))
             {
-                bool not = Accept("NOT");
+                Expect("NOT");
                 Expect("NULL");
-                return i => (Find(i, prop)?.Value == null) != not;
+                return i => Find(i, prop)?.Value != null;
             }
-            bool equal = Accept("=");
-            if (!equal && !Accept("<>") && !Accept("!=")) throw Bad();
-            // A literal is a quoted string (backslash escapes), a whole number, TRUE or FALSE.
+            Expect("=");
+            // A literal is a 'quoted' string or a whole number.
             string t = pos < tokens.Count ? tokens[pos++] : throw Bad();
-            bool quoted = t[0] == '\'' || t[0] == '"';
-            object lit = quoted ? Regex.Replace(t.Substring(1, t.Length - 2), @"\\(.)", "$1") : Parse(t);
-            if (lit is string && !quoted) throw Bad();
-            return i => Find(i, prop)?.Value is object v && Equal(v, lit) == equal;
+            object lit = t[0] == '\'' ? (object)t.Substring(1, t.Length - 2)
+                : long.TryParse(t, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out long n) ? n : throw Bad();
+            return i => Find(i, prop)?.Value is object v && Equal(v, lit);
         }
 
-        // Numbers compare as numbers (a boolean as 1 or 0), everything else as text, ignoring case.
+        // Numbers compare as numbers, everything else as text, ignoring case.
         private static bool Equal(object value, object lit)
         {
-            if (value is bool b && lit is long) value = b ? 1L : 0L;
             if (value is long x && lit is long y) return x == y;
             return Same(Convert.ToString(value, CultureInfo.InvariantCulture), Convert.ToString(lit, CultureInfo.InvariantCulture));
         }

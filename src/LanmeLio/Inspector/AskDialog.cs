@@ -152,11 +152,11 @@ namespace LanmeLio.Inspector
         }
     }
 
-    /// <summary>Full-screen colours, one after another, for spotting dead pixels and light bleed.</summary>
+    /// <summary>Full-screen colors, one after another, for spotting dead pixels and light bleed.</summary>
     internal sealed class ScreenTestForm : Form
     {
         private static readonly Color[] Colors = { Color.Black, Color.White, Color.Red, Color.FromArgb(0, 255, 0), Color.Blue, Color.FromArgb(128, 128, 128) };
-        private const string Hint = "Click or press a key for the next colour · Esc to stop";
+        private const string Hint = "Click or press a key for the next color · Esc to stop";
         private readonly Theme t;
         private int index;
 
@@ -173,7 +173,7 @@ namespace LanmeLio.Inspector
             BackColor = Colors[0];
         }
 
-        /// <summary>True once every colour was shown; false when stopped with Esc.</summary>
+        /// <summary>True once every color was shown; false when stopped with Esc.</summary>
         public bool Completed { get; private set; }
 
         private void Next()
@@ -211,7 +211,7 @@ namespace LanmeLio.Inspector
         {
             base.OnPaint(e);
             Color c = BackColor;
-            // Dark text on light colours, light text on dark ones.
+            // Dark text on light colors, light text on dark ones.
             Color ink = c.R * 299 + c.G * 587 + c.B * 114 > 140000 ? Color.FromArgb(80, 80, 80) : Color.FromArgb(215, 215, 215);
             Size s = Ui.Measure(Hint, t.Small);
             Ui.TextAt(e.Graphics, Hint, t.Small, ink, (ClientSize.Width - s.Width) / 2, ClientSize.Height - s.Height - t.S(24));

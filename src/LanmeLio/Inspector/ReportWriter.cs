@@ -30,7 +30,7 @@ namespace LanmeLio.Inspector
             Row(rows, "Memory", m.TotalRamBytes > 0 ? Fmt.Memory(m.TotalRamBytes) : null);
             Row(rows, "Windows", x.OsText != null ? x.OsText + (x.BuildText != null ? " (" + x.BuildText + ")" : "")
                 : x.BuildText != null ? "Build " + x.BuildText : null);
-            // Only 1 is activated, as in the Evaluator; MainWindow colours these exact words.
+            // Only 1 is activated, as in the Evaluator; MainWindow colors these exact words.
             Row(rows, "Activation", x.LicenseStatus == null ? "Unknown" : x.LicenseStatus == 1 ? "Activated" : "Not activated");
             Row(rows, "Motherboard", x.Motherboard);
             var b = x.Battery;

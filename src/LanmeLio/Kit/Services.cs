@@ -118,12 +118,7 @@ namespace LanmeLio.Kit
         /// <summary>POSTs JSON and returns the body of a 2xx answer; anything else is an HttpFailure.</summary>
         public static string PostJson(string url, string json, int timeoutMs)
         {
-            HttpWebRequest req;
-            try { req = (HttpWebRequest)WebRequest.Create(url); }
-            catch (Exception ex) when (ex is UriFormatException || ex is NotSupportedException || ex is ArgumentNullException || ex is InvalidCastException)
-            {
-                throw new HttpFailure(0, "The site address is not valid.", ex);
-            }
+            var req = (HttpWebRequest)WebRequest.Create(url);
             req.Method = "POST";
             req.ContentType = "application/json";
             req.Timeout = timeoutMs;

@@ -87,7 +87,7 @@ namespace LanmeLio.Kit
             return v as string ?? Convert.ToString(v, CultureInfo.InvariantCulture);
         }
 
-        /// <summary>Any integer type or integer text; a whole float too. Anything else is null.</summary>
+        /// <summary>Any integer type or integer text. Anything else is null.</summary>
         public static long? Long(Dictionary<string, object> row, string name)
         {
             object v = Get(row, name);
@@ -104,11 +104,6 @@ namespace LanmeLio.Kit
                 case TypeCode.UInt64:
                     ulong u = (ulong)v;
                     return u <= long.MaxValue ? (long)u : (long?)null;
-                case TypeCode.Single:
-                case TypeCode.Double:
-                case TypeCode.Decimal:
-                    double d = Convert.ToDouble(v, CultureInfo.InvariantCulture);
-                    return d == Math.Floor(d) && Math.Abs(d) < 9e18 ? (long)d : (long?)null;
                 case TypeCode.String:
                     long n;
                     return long.TryParse(((string)v).Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out n) ? n : (long?)null;
@@ -117,15 +112,11 @@ namespace LanmeLio.Kit
             }
         }
 
-        /// <summary>A boolean, 0 or 1, or the text "true"/"false" (or "0"/"1").</summary>
+        /// <summary>A boolean; anything else is null.</summary>
         public static bool? Bool(Dictionary<string, object> row, string name)
         {
             object v = Get(row, name);
-            if (v is bool) { return (bool)v; }
-            bool b;
-            if (v is string && bool.TryParse(((string)v).Trim(), out b)) { return b; }
-            long? n = Long(row, name);
-            return n == 1 ? true : n == 0 ? false : (bool?)null;
+            return v is bool ? (bool)v : (bool?)null;
         }
     }
 }
