@@ -828,8 +828,9 @@ namespace LanmeLio.Inspector
             ProcessStartInfo psi = new ProcessStartInfo(Application.ExecutablePath);
             psi.UseShellExecute = true;
             psi.Verb = "runas";
-            // The original arguments are passed on, so the elevated copy starts in the same mode.
-            psi.Arguments = string.Join(" ", args.Select(delegate(string s) { return Quote(s); }).ToArray());
+            // The original arguments are passed on, less --demo once this copy checks this PC, so
+            // the elevated copy starts in the same mode.
+            psi.Arguments = string.Join(" ", args.Where(delegate(string s) { return demo || s != "--demo"; }).Select(delegate(string s) { return Quote(s); }).ToArray());
             try
             {
                 using (Process.Start(psi)) { /* the new elevated copy starts its own check */ }

@@ -272,7 +272,7 @@ namespace LanmeLio.Inspector {
                 case 0x0E: return "Virtual";
                 case 0x0F: return "Virtual";
                 case 0x11: return "NVMe";
-                case 0x12: return "UFS";
+                case 0x13: return "UFS";
                 default: return null;
             }
         }
