@@ -234,10 +234,8 @@ namespace LanmeLio.Inspector
             // Nothing is drawn before the first inspection arrives.
             if (data == null) { return; }
             eval = Evaluator.Run(data);
-            MachineInfo m = data.Machine;
-            string subject = m.DisplayName;
             // 24-hour time, for example "checked 14:05".
-            SetSubtitle(subject + (demo ? " · demo" : " · checked " + data.When.ToString("HH:mm")));
+            SetSubtitle(data.Machine.DisplayName + (demo ? " · demo" : " · checked " + data.When.ToString("HH:mm")));
             saveButton.Enabled = true;
             shareButton.Enabled = true;
 
@@ -270,12 +268,12 @@ namespace LanmeLio.Inspector
             cards.Add(attention);
             cards.Add(tests);
             if (active != null) { cards.Add(active); }
-            TestResult key = data.Test("keyboard");
+            TestResult keyboardResult = data.Test("keyboard");
             // The keyboard result card appears only when the keyboard card is not already shown as
             // the running test or the preview, and only when its result lists the keys pressed.
-            if (!ReferenceEquals(active, keyboard) && !ReferenceEquals(preview, keyboard) && key != null && key.PressedKeys != null)
+            if (!ReferenceEquals(active, keyboard) && !ReferenceEquals(preview, keyboard) && keyboardResult != null && keyboardResult.PressedKeys != null)
             {
-                keyboard.ShowResult(key);
+                keyboard.ShowResult(keyboardResult);
                 keyboard.SetResultButtons();
                 cards.Add(keyboard);
             }
@@ -420,7 +418,7 @@ namespace LanmeLio.Inspector
                 storageStat.Set(Fmt.Bytes(d.SizeBytes), kind,
                     (d.Bus != null ? d.Bus + " · " : "") + (d.Health ?? "Health unknown") + (more > 0 ? " · +" + more + " more" : ""),
                     dc == null ? Tone.Neutral : (dc.Status == CheckStatus.Pass ? Tone.Good : Check.ToneOf(dc.Status)));
-                storageStat.ChipText = d.Health == "Healthy" ? "Healthy" : d.Health;
+                storageStat.ChipText = d.Health;
             }
             else
             {
@@ -946,9 +944,8 @@ namespace LanmeLio.Inspector
             Uri uri;
             if (string.IsNullOrWhiteSpace(s) || !Uri.TryCreate(s.Trim(), UriKind.Absolute, out uri)) { return null; }
             if (uri.Scheme != Uri.UriSchemeHttps && uri.Scheme != Uri.UriSchemeHttp) { return null; }
-            bool trusted;
             string host = uri.Host.ToLowerInvariant();
-            trusted = host == "lanmelio.com" || host.EndsWith(".lanmelio.com", StringComparison.Ordinal);
+            bool trusted = host == "lanmelio.com" || host.EndsWith(".lanmelio.com", StringComparison.Ordinal);
             Uri configured;
             if (!trusted && Uri.TryCreate(AppInfo.SiteBase, UriKind.Absolute, out configured))
             {
