@@ -60,12 +60,10 @@ namespace LanmeLio.Inspector
                 "No camera connected.", shareNames: true);
             if (cam.Status == CheckStatus.Warn) { cam.PartKind = "webcam"; cam.PartParams = SiteLinks.Machine(machine); cam.PartLabel = "Find a replacement webcam"; }
             ev.Auto.Add(cam);
-            var mic = Device("microphone", "Microphone", x.Devices.Microphones, x,
-                "No microphone found. It may be turned off in Windows settings.", "No microphone connected.", shareNames: false);
-            ev.Auto.Add(mic);
-            var speakers = Device("speakers", "Speakers", x.Devices.Speakers, x,
-                "No audio output found. The audio driver may be missing.", "No audio output found.", shareNames: false);
-            ev.Auto.Add(speakers);
+            ev.Auto.Add(Device("microphone", "Microphone", x.Devices.Microphones, x,
+                "No microphone found. It may be turned off in Windows settings.", "No microphone connected.", shareNames: false));
+            ev.Auto.Add(Device("speakers", "Speakers", x.Devices.Speakers, x,
+                "No audio output found. The audio driver may be missing.", "No audio output found.", shareNames: false));
             ev.Auto.Add(Power(x, machinePlain));
 
             foreach (var def in TestDef.All) ev.Tests.Add(TestCheck(def, x));

@@ -170,8 +170,7 @@ namespace LanmeLio.Inspector {
             if (rows.Count > 0) {
                 var bootNumbers = new System.Collections.Generic.HashSet<string>();
                 foreach (var d in LanmeLio.Kit.Wmi.Query(StorageNs, "SELECT Number, IsBoot FROM MSFT_Disk", timeoutMs: 10000)) {
-                    var boot = LanmeLio.Kit.Wmi.Bool(d, "IsBoot");
-                    if (boot == true) bootNumbers.Add(System.Convert.ToString(LanmeLio.Kit.Wmi.Long(d, "Number"),
+                    if (LanmeLio.Kit.Wmi.Bool(d, "IsBoot") == true) bootNumbers.Add(System.Convert.ToString(LanmeLio.Kit.Wmi.Long(d, "Number"),
                                                               System.Globalization.CultureInfo.InvariantCulture));
                 }
 
